@@ -38,6 +38,8 @@ namespace Solnevik.AtConfig.Tests
             using (var driver = new FormDriver())
             {
                 driver.Form.ClientSize = new Size(1100, 760);
+                FormDriver.Pump(50);
+                driver.All<SplitContainer>().Single().SplitterDistance = 600;
                 driver.Find<ComboBox>("9600").SelectedItem = "115200";
                 driver.Find<ComboBox>("无校验").SelectedIndex = 2;
                 driver.Choose("工作模式", "MQTT");
@@ -47,6 +49,7 @@ namespace Solnevik.AtConfig.Tests
             using (var driver = new FormDriver(clearSettings: false))
             {
                 Assert.Equal(new Size(1100, 760), driver.Form.ClientSize);
+                Assert.Equal(600, driver.All<SplitContainer>().Single().SplitterDistance);
                 Assert.NotNull(driver.Find<ComboBox>("115200"));
                 Assert.NotNull(driver.Find<ComboBox>("偶校验"));
                 Assert.Equal("MQTT", driver.Editor("工作模式").Text);
