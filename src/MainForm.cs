@@ -75,6 +75,7 @@ namespace Solnevik.AtConfig
         private Timer _commandTimer;
         private Timer _rxDisplayTimer;
         private Timer _serialConfigurationTimer;
+        private Timer _statusTimer;
 
         public MainForm()
         {
@@ -321,6 +322,7 @@ namespace Solnevik.AtConfig
         private void RebuildConfigurationForm()
         {
             _leftFlow.SuspendLayout();
+            foreach (Control control in _leftFlow.Controls.Cast<Control>().ToList()) control.Dispose();
             _leftFlow.Controls.Clear();
             _editors.Clear();
             _fieldStates.Clear();
@@ -403,6 +405,7 @@ namespace Solnevik.AtConfig
             logo.ContextMenuStrip = headerMenu;
             _titleLabel.ContextMenuStrip = headerMenu;
             header.ContextMenuStrip = headerMenu;
+            header.Disposed += (_, __) => headerMenu.Dispose();
             import.Click += (_, __) => ImportFormConfiguration();
             export.Click += (_, __) => ExportFormConfiguration();
             header.Controls.Add(logo);
@@ -1419,7 +1422,7 @@ namespace Solnevik.AtConfig
                     ApplyConfigurationDocument(document);
                     SetStatus("配置已导入：" + dialog.FileName);
                 }
-                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException || exception is ProtocolException || exception is InvalidOperationException)
+                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException || exception is ProtocolException || exception is InvalidOperationException || exception is FormatException || exception is OverflowException)
                 { MessageBox.Show(this, exception.Message, "导入失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }
         }
@@ -1533,13 +1536,14 @@ namespace Solnevik.AtConfig
         {
             try
             {
-                // The stored size is applied only for the current layout version and only if it is
-                // not smaller than MinimumSize.
+                // The stored size is applied only for the current layout version and only if the
+                // window it gives is not smaller than MinimumSize.
                 if (_settings.GetInt("window/layoutVersion", 0) == WindowLayoutVersion)
                 {
                     int width = _settings.GetInt("window/width", ClientSize.Width);
                     int height = _settings.GetInt("window/height", ClientSize.Height);
-                    if (width >= MinimumSize.Width && height >= MinimumSize.Height)
+                    Size outer = SizeFromClientSize(new Size(width, height));
+                    if (outer.Width >= MinimumSize.Width && outer.Height >= MinimumSize.Height)
                         ClientSize = new Size(width, height);
                 }
 
@@ -1620,8 +1624,9 @@ namespace Solnevik.AtConfig
         private void SetStatus(string message)
         {
             _connectionStatus.Text = message;
-            // Each status message reverts to the connection text after 6 seconds.
-            var reset = new Timer { Interval = 6000 };
+            // Each status message reverts to the connection text 6 seconds after the newest one.
+            _statusTimer?.Dispose();
+            var reset = _statusTimer = new Timer { Interval = 6000 };
             reset.Tick += (_, __) =>
             {
                 reset.Stop();

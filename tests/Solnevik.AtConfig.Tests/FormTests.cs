@@ -86,6 +86,7 @@ namespace Solnevik.AtConfig.Tests
         [Theory]
         [InlineData("{\"format\":\"other\",\"version\":1,\"values\":{}}", "不是有效的山河行 AT 表单配置文件")]
         [InlineData("{\"format\":\"solnevik-at-form-config\",\"version\":2,\"values\":{}}", "不支持的配置文件版本")]
+        [InlineData("{\"format\":\"solnevik-at-form-config\",\"version\":\"one\",\"values\":{}}", "导入失败")]
         [InlineData("{\"format\":\"solnevik-at-form-config\",\"version\":1}", "配置文件缺少 values 对象")]
         [InlineData("{\"format\":\"solnevik-at-form-config\",\"version\":1,\"values\":{\"server_host\":\"x\",\"work_mode\":\"9\"}}", "配置字段值无效：work_mode 的选项值无效：9")]
         public void ImportRefusesWhatIsNotAFormConfiguration(string content, string message)
