@@ -28,7 +28,7 @@ namespace Solnevik.AtConfig
 
         public string GetString(string name, string fallback = "")
         {
-            return (Convert.ToString(_key?.GetValue(name, fallback)) ?? fallback);
+            return Convert.ToString(_key?.GetValue(name, fallback)) ?? fallback;
         }
 
         public int GetInt(string name, int fallback)

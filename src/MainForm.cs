@@ -864,8 +864,7 @@ namespace Solnevik.AtConfig
             {
                 // For choice editors the underlying value is returned, not the label the user
                 // sees.
-                string value = (combo.SelectedItem as ValueItem)?.Value ?? Convert.ToString(combo.SelectedItem) ?? string.Empty;
-                return value;
+                return (combo.SelectedItem as ValueItem)?.Value ?? Convert.ToString(combo.SelectedItem) ?? string.Empty;
             }
             // The numeric editor's value is truncated to an int and formatted with the invariant
             // culture.
